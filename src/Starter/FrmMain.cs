@@ -24,7 +24,7 @@ namespace Starter
         {
             InitializeComponent();
             basePath = Application.StartupPath;
-            rarSoftPath = Path.GetPathRoot(Environment.SystemDirectory) + @"Program Files\WinRAR\WinRAR.exe";
+            rarSoftPath = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) + @"Program Files\WinRAR\WinRAR.exe";
         }
 
 
