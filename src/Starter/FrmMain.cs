@@ -228,7 +228,7 @@ namespace Starter
         bool LoadLatestVersionData()
         {
             string curDb = bll.GetCurrentDatabase();
-            string query = @"SELECT        substring( DatabaseName ,13, DatabaseName.length ) as DatabaseName
+            string query = @"SELECT        substring( DatabaseName ,13, len(DatabaseName) ) as DatabaseName
 FROM            Gnr.DataBaseVersion WITH(NOLOCK) where id = 
 (SELECT        max(Id) FROM            Gnr.DataBaseVersion WITH(NOLOCK) where DatabaseName like 'HesabUp%')";
             string hesabCurDb = bll.ExecuteScalarString(query);
