@@ -165,7 +165,7 @@ namespace Starter
             foreach (string dir in dirs)
             {
                 string updateName = string.Empty;
-                List<string> list = dir.Split('\\').ToList();
+                List<string> list = dir.Split(Path.DirectorySeparatorChar).ToList();
                 if (list.Any() && list.Count > 1)
                 {
                     updateName = list[list.Count - 1];
@@ -196,7 +196,7 @@ namespace Starter
             foreach (string dir in dirs)
             {
                 string updateName = string.Empty;
-                List<string> list = dir.Split('\\').ToList();
+                List<string> list = dir.Split(Path.DirectorySeparatorChar).ToList();
                 if (list.Any() && list.Count > 1)
                 {
                     updateName = list[list.Count - 1];
