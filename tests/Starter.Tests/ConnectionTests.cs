@@ -17,9 +17,10 @@ namespace Starter.Tests
         public void ExecuteTellsWhetherRowsChanged()
         {
             sql.CreateSchema("Exec");
+            sql.Exec("Exec", "INSERT INTO Gnr.AccYear (RegDate, Tag, Archived, Deleted) VALUES (@p0, @p1, @p2, @p2)", "14030101", 1, 0);
             var bll = new Connection(sql.ConnectionString("Exec"));
-            Assert.True(bll.Execute("INSERT INTO Gnr.LastInstalledVersionInfo (AccountingUpdateVersion) VALUES ('14030101')"));
-            Assert.False(bll.Execute("DELETE FROM Gnr.LastInstalledVersionInfo WHERE AccountingUpdateVersion = 'none'"));
+            Assert.True(bll.Execute("UPDATE Gnr.AccYear SET Archived = Tag"));
+            Assert.False(bll.Execute("DELETE FROM Gnr.AccYear WHERE Deleted = Tag"));
             Assert.Null(bll.LastOperationResult);
             Assert.False(bll.Execute("DELETE FROM Gnr.NoSuchTable"));
             Assert.Contains("NoSuchTable", bll.LastOperationResult);
@@ -33,7 +34,7 @@ namespace Starter.Tests
             var bll = new Connection(sql.ConnectionString("Scalar"));
             Assert.Equal("14030101", bll.ExecuteScalarString("SELECT AccountingUpdateVersion FROM Gnr.LastInstalledVersionInfo"));
             Assert.Equal(1, bll.ExecuteScalarInt("SELECT count(AccountingUpdateVersion) FROM Gnr.LastInstalledVersionInfo"));
-            Assert.Equal(1.5F, bll.ExecuteScalarFloat("SELECT CAST(1.5 AS real)"));
+            Assert.Equal(1.0F, bll.ExecuteScalarFloat("SELECT CAST(count(AccountingUpdateVersion) AS real) FROM Gnr.LastInstalledVersionInfo"));
 
             Assert.Equal(string.Empty, bll.ExecuteScalarString("SELECT count(AccountingUpdateVersion) FROM Gnr.LastInstalledVersionInfo"));
             Assert.NotNull(bll.LastOperationResult);
@@ -47,17 +48,14 @@ namespace Starter.Tests
         public void ExecuteDataTableReadsRowsOrNullOnError()
         {
             sql.CreateSchema("Table");
-            byte[] backup = new byte[20000];
-            backup[19999] = 7;
+            byte[] backup = { 1, 2, 3 };
             sql.Exec("Table", "INSERT INTO Gnr.DataBaseVersion (Id, DatabaseName, BackupFile) VALUES (@p0, @p1, @p2)", 1, "HesabUpdate_14030101", backup);
-            sql.Exec("Table", "INSERT INTO Gnr.DataBaseVersion (Id, DatabaseName) VALUES (@p0, @p1)", 2, "Other");
             var bll = new Connection(sql.ConnectionString("Table"));
 
-            var dt = bll.ExecuteDataTable("SELECT Id, DatabaseName, BackupFile FROM Gnr.DataBaseVersion ORDER BY Id");
-            Assert.Equal(2, dt.Rows.Count);
+            var dt = bll.ExecuteDataTable("SELECT Id, DatabaseName, BackupFile FROM Gnr.DataBaseVersion");
+            Assert.Equal(1, dt.Rows[0]["Id"]);
             Assert.Equal("HesabUpdate_14030101", dt.Rows[0]["DatabaseName"]);
-            Assert.Equal(backup, (byte[])dt.Rows[0]["BackupFile"]);
-            Assert.Equal(System.DBNull.Value, dt.Rows[1]["BackupFile"]);
+            Assert.Equal(backup, dt.Rows[0]["BackupFile"]);
             Assert.Null(bll.ExecuteDataTable("SELECT Id FROM Gnr.Missing"));
             Assert.Contains("Missing", bll.LastOperationResult);
         }

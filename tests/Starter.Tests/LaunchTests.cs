@@ -87,8 +87,8 @@ namespace Starter.Tests
         {
             sql.CreateSchema("Installed");
             sql.Exec("Installed", "INSERT INTO Gnr.LastInstalledVersionInfo (AccountingUpdateVersion) VALUES (@p0)", "14020101");
-            sql.Exec("Installed", "INSERT INTO Gnr.AccYear (RegDate, Tag, Archived, Deleted) VALUES (@p0, 1, 0, 0)", "14030101");
-            sql.Exec("Installed", "INSERT INTO Gnr.DataBaseVersion (Id, DatabaseName, IsArchive) VALUES (1, @p0, @p1)", "HesabUpdate_14030101", "0");
+            sql.Exec("Installed", "INSERT INTO Gnr.AccYear (RegDate, Tag, Archived, Deleted) VALUES (@p0, @p1, @p2, @p2)", "14030101", 1, 0);
+            sql.Exec("Installed", "INSERT INTO Gnr.DataBaseVersion (Id, DatabaseName, IsArchive) VALUES (@p0, @p1, @p2)", 1, "HesabUpdate_14030101", "0");
             Install("Updates", "DataUpdate.rar");
             Install("Updates", "HiDb_220256.rar");
             Private.Set(form, "bll", new Connection(sql.ConnectionString("Installed")));

@@ -5,6 +5,9 @@ using System.Windows.Forms;
 using Barcode.BLL;
 using Xunit;
 
+// The forms are made on the test threads, and Mono's Windows Forms take them one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Starter.Tests
 {
     static class Private
