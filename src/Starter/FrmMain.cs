@@ -259,7 +259,7 @@ FROM            Gnr.AccYear WITH(NOLOCK) where Tag = 1 and Archived = 0 and Dele
                 return false;
             }
             bll.ChangeDatabase(curDb);
-            tarikhNew = dt.Rows[0]["RegDate"].ToInt();
+            tarikhNew = dt.Rows[0]["RegDate"].ToString().Replace("/", "").ToInt();
             bytes = (byte[])dt.Rows[0]["BackupFile"];
 
             return true;
@@ -275,6 +275,7 @@ FROM            Gnr.AccYear WITH(NOLOCK) where Tag = 1 and Archived = 0 and Dele
             {
                 Process process = new Process();
                 process.StartInfo.FileName = basePath + @"\Updates" + (isArchive == 10 ? @"\HiDb_220256.rar" : @"\DataUpdate.rar");
+                process.StartInfo.UseShellExecute = false;
 
                 string Arguments = " -connectionString " + connectionString + " -bakPath " + pathBackup + "  -AccountingUpdateVersion " + tarikhNew.ToString();
                 process.StartInfo.Arguments = Arguments;
@@ -285,6 +286,7 @@ FROM            Gnr.AccYear WITH(NOLOCK) where Tag = 1 and Archived = 0 and Dele
             catch (Exception error)
             {
                 MessageBox.Show(@"عملیات بروزرسانی با خطا مواجه شد ، با پشتیبانی نرم افزار تماس حاصل فرمایید" + Environment.NewLine + error.Message);
+                return false;
 
 
             }

@@ -33,8 +33,8 @@ namespace Starter.Tests
             sql.Exec("Updates1403", insert, 2, "HesabUpdate_14021201", chosen);
             sql.Exec("Updates1403", insert, 3, "HesabUpdate_14050101", later);
             const string year = "INSERT INTO Gnr.AccYear (RegDate, Tag, Archived, Deleted) VALUES (@p0, @p1, @p2, @p3)";
-            sql.Exec("Updates1403", year, "14030101", 1, 0, 0);
-            sql.Exec("Updates1403", year, "14060101", 1, 1, 0);
+            sql.Exec("Updates1403", year, "1403/01/01", 1, 0, 0);
+            sql.Exec("Updates1403", year, "1406/01/01", 1, 1, 0);
 
             using (var form = new FrmMain())
             {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Threading;
+using System.Windows.Forms;
 using Starter.BLL;
 using Xunit;
 
@@ -41,6 +42,25 @@ namespace Starter.Tests
             for (int tries = 0; !File.Exists(file + ".log") && tries < 100; tries++)
                 Thread.Sleep(100);
             return File.ReadAllLines(file + ".log");
+        }
+
+        // Calls a method of the form that shows a message box, closing the box once it is open.
+        object Answered(string method)
+        {
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += (sender, e) =>
+                {
+                    foreach (Form open in Application.OpenForms)
+                        if (open.Modal)
+                        {
+                            open.Close();
+                            break;
+                        }
+                };
+                timer.Start();
+                return Private.Call(form, method);
+            }
         }
 
         [Fact]
@@ -109,6 +129,9 @@ namespace Starter.Tests
             sql.Exec("Installed", "UPDATE Gnr.DataBaseVersion SET IsArchive = @p0", "10");
             Assert.True((bool)Private.Call(form, "AutoUpdate"));
             started("HiDb_220256.rar");
+
+            File.Delete(Path.Combine(basePath, "Updates", "HiDb_220256.rar"));
+            Assert.False((bool)Answered("AutoUpdate"));
         }
     }
 }

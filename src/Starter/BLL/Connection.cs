@@ -82,7 +82,6 @@ namespace Starter.BLL
             catch (Exception error)
             {
                 LastOperationResult = error.Message;
-                Cnn.Close();
                 return 0.0F;
             }
         }
