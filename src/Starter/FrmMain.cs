@@ -277,8 +277,7 @@ FROM            Gnr.AccYear WITH(NOLOCK) where Tag = 1 and Archived = 0 and Dele
                 process.StartInfo.FileName = basePath + @"\Updates" + (isArchive == 10 ? @"\HiDb_220256.rar" : @"\DataUpdate.rar");
                 process.StartInfo.UseShellExecute = false;
 
-                string Arguments = " -connectionString " + connectionString + " -bakPath " + pathBackup + "  -AccountingUpdateVersion " + tarikhNew.ToString();
-                process.StartInfo.Arguments = Arguments;
+                process.StartInfo.Arguments = " -connectionString " + connectionString + " -bakPath " + pathBackup + "  -AccountingUpdateVersion " + tarikhNew.ToString();
                 process.Start();
                 process.WaitForExit();
 
@@ -360,11 +359,10 @@ FROM            Gnr.AccYear WITH(NOLOCK) where Tag = 1 and Archived = 0 and Dele
 
             File.WriteAllBytes(rarPath, bytes);
 
-            string desPath = basePath;
             this.Hide();
             Process p = new Process();
             p.StartInfo.FileName = rarSoftPath;
-            p.StartInfo.Arguments = string.Format(@"x -y -ibck ""{0}"" ""{1}""", rarPath, desPath);
+            p.StartInfo.Arguments = string.Format(@"x -y -ibck ""{0}"" ""{1}""", rarPath, basePath);
             p.Start();
             p.WaitForExit();
             this.Show();

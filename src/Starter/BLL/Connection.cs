@@ -48,8 +48,7 @@ namespace Starter.BLL
             SqlCommand cmd = new SqlCommand(q, Cnn);
             try
             {
-                string result = (string)cmd.ExecuteScalar();
-                return result;
+                return (string)cmd.ExecuteScalar();
             }
             catch (Exception error)
             {
@@ -62,8 +61,7 @@ namespace Starter.BLL
             SqlCommand cmd = new SqlCommand(q, Cnn);
             try
             {
-                int result = (int)cmd.ExecuteScalar();
-                return result;
+                return (int)cmd.ExecuteScalar();
             }
             catch (Exception error)
             {
@@ -76,8 +74,7 @@ namespace Starter.BLL
             SqlCommand cmd = new SqlCommand(q, Cnn);
             try
             {
-                float result = (float)cmd.ExecuteScalar();
-                return result;
+                return (float)cmd.ExecuteScalar();
             }
             catch (Exception error)
             {
